@@ -593,7 +593,7 @@ namespace NorteVo
             if (!File.Exists(backup))
             {
                 var prev = new Dictionary<string, object>();
-                using (RegistryKey k = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Internet Settings", false))
+                using (RegistryKey k = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Internet Settings"))
                 {
                     if (k != null)
                     {
