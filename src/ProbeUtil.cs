@@ -108,7 +108,7 @@ namespace NorteVo
         {
             try
             {
-                ApiPut("/proxies/PROBE", "{\"name\":\"" + node.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"}");
+                ApiPut("/proxies/PROBE", new JavaScriptSerializer().Serialize(new Dictionary<string, object> { { "name", node } }));
                 HttpWebRequest req = ProbeRequest(DownloadUrl, ProbeMs);
                 Stopwatch sw = Stopwatch.StartNew();
                 long total = 0;
