@@ -198,6 +198,7 @@ namespace NorteVo
             // 第一步：有界并发采全组延迟，按延迟升序取前几个节点做吞吐探测
             Dictionary<string, long> delays = new Dictionary<string, long>();
             int running = 0;
+            int left = probe.Count;
             ManualResetEvent done = new ManualResetEvent(false);
             foreach (string n0 in probe)
             {
@@ -216,7 +217,8 @@ namespace NorteVo
                         if (d <= 0) { Thread.Sleep(150); d = ProbeUtil.Delay(n, 5000); }
                         lock (delays) delays[n] = d;
                     }
-                    finally { if (Interlocked.Decrement(ref running) == 0) done.Set(); }
+                    // 全部节点测完才放行等待；在飞数归零时后面的节点可能还没排上
+                    finally { Interlocked.Decrement(ref running); if (Interlocked.Decrement(ref left) == 0) done.Set(); }
                 });
             }
             // The wait is capped at 45 s. Workers that finish later can still write into delays,
@@ -305,8 +307,8 @@ namespace NorteVo
                 {
                     checkedC++;
                     // PROBE is pointed at the candidate before the reachability check. A failed
-                    // switch is ignored and the check still runs.
-                    try { ProbeUtil.ApiPut("/proxies/PROBE", "{\"name\":\"" + Escape(rr.Key) + "\"}"); } catch { }
+                    // switch skips the candidate, since the check would test another node.
+                    try { ProbeUtil.ApiPut("/proxies/PROBE", "{\"name\":\"" + Escape(rr.Key) + "\"}"); } catch { continue; }
                     Thread.Sleep(150);
                     bool okIg = ProbeUtil.Reachable("https://www.instagram.com", 8000);
                     ClientStore.Log("instagram-check " + rr.Key + ": " + (okIg ? "ok" : "fail"));

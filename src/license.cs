@@ -635,6 +635,8 @@ namespace NorteVo
                     // An empty saved value removes the entry instead of writing an empty string.
                     if (!String.IsNullOrEmpty(auto)) k.SetValue("AutoConfigURL", auto, RegistryValueKind.String);
                     else { try { k.DeleteValue("AutoConfigURL", false); } catch { } }
+                    // 已恢复就删掉备份，下次连接重新记录用户当时的设置
+                    File.Delete(backup);
                 }
                 else
                 {
