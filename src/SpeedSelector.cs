@@ -200,13 +200,12 @@ namespace NorteVo
             int running = 0;
             int left = probe.Count;
             ManualResetEvent done = new ManualResetEvent(false);
-            foreach (string n0 in probe)
+            foreach (string n in probe)
             {
                 // At most 4 delay probes are in flight. The count is raised before queueing so the
                 // worker's decrement can never run first.
                 while (running >= 4) { Thread.Sleep(40); }
                 Interlocked.Increment(ref running);
-                string n = n0;
                 ThreadPool.QueueUserWorkItem(delegate
                 {
                     try
@@ -263,9 +262,7 @@ namespace NorteVo
                 if (rr.Value < bestK * 0.85) continue;
                 if (!s.Contains(rr.Key)) continue;
                 long dly;
-                bool plock = false;
-                try { System.Threading.Monitor.Enter(delays, ref plock); if (!delays.TryGetValue(rr.Key, out dly)) dly = long.MaxValue; }
-                finally { if (plock) System.Threading.Monitor.Exit(delays); }
+                lock (delays) { if (!delays.TryGetValue(rr.Key, out dly)) dly = long.MaxValue; }
                 // A strict comparison keeps the earlier, faster node on equal delay.
                 if (dly >= bestDelay) continue;
                 bestDelay = dly; best = rr.Key; bestKbps = rr.Value;

@@ -320,7 +320,7 @@ namespace NorteVo
             // fixed, e.g. "uuid||guid" when ProcessorId is unavailable.
             string raw = Wmi("Win32_ComputerSystemProduct", "UUID")
                          + "|" + Wmi("Win32_Processor", "ProcessorId")
-                         + "|" + Convert.ToString(Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Cryptography", "MachineGuid", ""));
+                         + "|" + Convert.ToString(Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Cryptography", "MachineGuid", ""));
             using (var sha = SHA256.Create())
             {
                 byte[] h = sha.ComputeHash(Encoding.UTF8.GetBytes(raw));
