@@ -69,9 +69,9 @@ namespace NorteVo
             {
                 string now = ProbeUtil.NowOf("PROXY");
                 if (string.IsNullOrEmpty(now) || now == "DIRECT" || now == "REJECT" || now == "-") return;
-                List<string> slots = ProbeUtil.Members("PROBE");
+                List<string> probe = ProbeUtil.Members("PROBE");
                 // Only nodes that are PROBE members are health-checked.
-                if (!slots.Contains(now)) return;
+                if (!probe.Contains(now)) return;
 
                 long d = ProbeUtil.Delay(now, 6000);
                 if (d > 0)
@@ -192,7 +192,7 @@ namespace NorteVo
         {
             List<string> probe = ProbeUtil.Members("PROBE");
             if (probe.Count == 0) { LastSummary = "没有可测节点"; return; }
-            List<string> s = ProbeUtil.Members("PROXY");
+            List<string> proxy = ProbeUtil.Members("PROXY");
             if (!WaitIdle(90000)) { LastSummary = "链路忙，本轮跳过测速"; ClientStore.Log("speed-select: " + LastSummary); return; }
 
             // 第一步：有界并发采全组延迟，按延迟升序取前几个节点做吞吐探测
@@ -230,10 +230,10 @@ namespace NorteVo
             string current = ProbeUtil.NowOf("PROXY");
             // Only the lowest-delay nodes get a throughput probe. With 10 responders, 6 are
             // probed; with 3, all 3 are.
-            int n2 = Math.Min(6, ok.Count);
+            int top = Math.Min(6, ok.Count);
             List<KeyValuePair<string, double>> res = new List<KeyValuePair<string, double>>();
             StringBuilder line = new StringBuilder();
-            for (int i = 0; i < n2; i++)
+            for (int i = 0; i < top; i++)
             {
                 string nm = ok[i].Key;
                 double kbps = ProbeUtil.Probe(nm);
@@ -247,8 +247,8 @@ namespace NorteVo
 
             double curKbs = -1;
             foreach (KeyValuePair<string, double> rr in res) if (rr.Key == current) { curKbs = rr.Value; break; }
-            double bestK = -1;
-            foreach (KeyValuePair<string, double> rr in res) if (rr.Value > bestK) bestK = rr.Value;
+            double maxKbps = -1;
+            foreach (KeyValuePair<string, double> rr in res) if (rr.Value > maxKbps) maxKbps = rr.Value;
 
             // 速度带内优选：在最快速度 85% 以内的节点中取延迟最低者
             string best = null;
@@ -259,8 +259,8 @@ namespace NorteVo
                 if (rr.Value <= 0) continue;
                 // The band is relative to the fastest probe. With a best of 1000 KB/s, nodes at
                 // 850 KB/s or more qualify.
-                if (rr.Value < bestK * 0.85) continue;
-                if (!s.Contains(rr.Key)) continue;
+                if (rr.Value < maxKbps * 0.85) continue;
+                if (!proxy.Contains(rr.Key)) continue;
                 long dly;
                 lock (delays) { if (!delays.TryGetValue(rr.Key, out dly)) dly = long.MaxValue; }
                 // A strict comparison keeps the earlier, faster node on equal delay.
@@ -271,7 +271,7 @@ namespace NorteVo
             if (best == null)
             {
                 foreach (KeyValuePair<string, double> rr in res)
-                    if (rr.Value > 0 && s.Contains(rr.Key)) { best = rr.Key; bestKbps = rr.Value; break; }
+                    if (rr.Value > 0 && proxy.Contains(rr.Key)) { best = rr.Key; bestKbps = rr.Value; break; }
             }
             if (best == null)
             {
@@ -294,15 +294,15 @@ namespace NorteVo
             // 切换前验证：从最快的至多 3 个候选中挑能访问 Instagram 的
             string sel = null;
             double selKbps = bestKbps;
-            int checkedC = 0;
+            int checkedCount = 0;
             foreach (KeyValuePair<string, double> rr in res)
             {
                 // This stops after three PROXY members have been checked, or on reaching a failed
                 // speed.
-                if (rr.Value <= 0 || checkedC >= 3) break;
-                if (s.Contains(rr.Key))
+                if (rr.Value <= 0 || checkedCount >= 3) break;
+                if (proxy.Contains(rr.Key))
                 {
-                    checkedC++;
+                    checkedCount++;
                     // PROBE is pointed at the candidate before the reachability check. A failed
                     // switch skips the candidate, since the check would test another node.
                     try { ProbeUtil.ApiPut("/proxies/PROBE", "{\"name\":\"" + Escape(rr.Key) + "\"}"); } catch { continue; }
@@ -316,7 +316,7 @@ namespace NorteVo
             {
                 // If no candidate passes the check, the fastest member is used anyway.
                 foreach (KeyValuePair<string, double> rr in res)
-                    if (rr.Value > 0 && s.Contains(rr.Key)) { sel = rr.Key; selKbps = rr.Value; break; }
+                    if (rr.Value > 0 && proxy.Contains(rr.Key)) { sel = rr.Key; selKbps = rr.Value; break; }
             }
             if (sel == null) { LastSummary = "没有可切换节点"; ClientStore.Log("speed-select: " + LastSummary); return; }
             if (sel == current)
